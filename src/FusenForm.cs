@@ -1133,7 +1133,6 @@ namespace Tfusen
             // テンプレートがない場合
             var emptyItem = new ToolStripMenuItem("（テンプレートがありません）") { Enabled = false };
             templatesMenu.DropDownItems.Add(emptyItem);
-            templatesMenu.Enabled = false;
         }
 
         private void SaveAsTemplate_Click(object sender, EventArgs e)
