@@ -24,8 +24,10 @@ namespace Tfusen.Tests
 
         public void Dispose()
         {
+            // Closed, not only disposed: a note's pending autosave would otherwise write into a later test's FusenData.
             foreach (var form in Application.OpenForms.Cast<Form>().ToList())
             {
+                form.Close();
                 form.Dispose();
             }
             DeleteData();
