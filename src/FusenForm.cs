@@ -602,11 +602,13 @@ namespace Tfusen
                 }
 
                 // 2. 対象行のインデックスを計算
-                int lineIndex = rtb.GetLineFromCharIndex(caretPosition);
+                // Counted in lines of the text, as Lines holds them, not in wrapped display lines.
+                string textBeforeCaret = rtb.Text.Substring(0, caretPosition);
+                int lineIndex = textBeforeCaret.Count(c => c == '\n');
                 // If the caret sits at the very start of a line, the user has just moved past the
                 // end of the previous line, so that previous line is the one treated as the
                 // command. At the start of line 0 there is nothing before it, so line 0 is kept.
-                if (rtb.GetFirstCharIndexOfCurrentLine() == caretPosition && lineIndex > 0)
+                if (textBeforeCaret.EndsWith("\n") && lineIndex > 0)
                 {
                     lineIndex--; // 最終行末尾でEnterを押した場合は、前の行を対象にする
                 }
@@ -631,7 +633,7 @@ namespace Tfusen
 
                     // The replacement covers only the characters of the command line itself. The
                     // line break that ends it is kept, so the lines below do not move up.
-                    int startIndex = rtb.GetFirstCharIndexFromLine(lineIndex);
+                    int startIndex = rtb.Lines.Take(lineIndex).Sum(line => line.Length + 1);
                     int length = currentLine.Length;
 
                     rtb.Select(startIndex, length);
@@ -769,14 +771,14 @@ namespace Tfusen
         /// disk is therefore never half-written. The temp file sits in the same folder so that
         /// File.Replace and File.Move stay on one volume.
         /// </summary>
-        public void SaveToFile(bool isTemplate, string templateName)
+        public bool SaveToFile(bool isTemplate, string templateName)
         {
             lock (saveLock)
             {
                 // テンプレートでない限り、変更がなければ保存しない
                 if (!isTemplate && !isDirty)
                 {
-                    return;
+                    return true;
                 }
 
                 string appDir = Path.GetDirectoryName(Application.ExecutablePath);
@@ -851,16 +853,11 @@ namespace Tfusen
                         isDirty = false;
                     }
                 }
-                catch (IOException ex)
-                {
-                    Console.WriteLine("[INFO] File save conflict occurred: " + ex.Message);
-                }
                 catch (Exception ex)
                 {
-                    if (!isTemplate)//以下、セーブエラー時の扱い方
-                    {
-                        MessageBox.Show("付箋の保存に失敗しました。\n" + ex.Message, "保存エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    }
+                    //以下、セーブエラー時の扱い方（ロック中のファイルや空きのないディスクの IOException も、テンプレートも同じ）
+                    MessageBox.Show("付箋の保存に失敗しました。\n" + ex.Message, "保存エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return false;
                 }
                 finally
                 {
@@ -871,6 +868,7 @@ namespace Tfusen
                     }
                 }
             }
+            return true;
         }
 
         /// <summary>
@@ -1159,7 +1157,7 @@ namespace Tfusen
                     templateName = templateName.Replace(c, '_');
                 }
 
-                SaveToFile(isTemplate: true, templateName: templateName);
+                if (!SaveToFile(isTemplate: true, templateName: templateName)) return;
                 MessageBox.Show($"「{templateName}」という名前でテンプレートを保存しました。", "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }

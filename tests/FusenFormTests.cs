@@ -64,6 +64,9 @@ namespace Tfusen.Tests
             DateTime now = DateTime.Now;
 
             Assert.Equal("total\n1+2*3 = 7", EnterAtEnd(fusen, "total\n=1+2*3"));
+            // A paragraph that wraps over several display lines is still one line of the text.
+            string wrapped = string.Join(" ", Enumerable.Repeat("words", 40));
+            Assert.Equal(wrapped + "\n3+4 = 7", EnterAtEnd(fusen, wrapped + "\n=3+4"));
             Assert.Equal(now.ToString("yyyy/MM/dd"), EnterAtEnd(fusen, "=D"));
             Assert.Equal(now.ToString("ddd", new CultureInfo("ja-JP")), EnterAtEnd(fusen, "=w"));
             Assert.Equal(now.ToString("yyyy-MM"), EnterAtEnd(fusen, "=yyyy-MM"));

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -30,6 +31,37 @@ namespace Tfusen.Tests
             Assert.True(templatesMenu.Enabled);
             OpenTemplatesMenu(fusen);
             Assert.Equal("report", templatesMenu.DropDownItems.Cast<ToolStripItem>().Single().Text);
+        }
+
+        [Fact]
+        public void SaveAsTemplateThatCannotBeWrittenShowsTheErrorAndNoSuccess()
+        {
+            var context = Start();
+            var fusen = NewFusen(context, "weekly report");
+            WriteNoteFile("_templates", ""); // a file where the folder should be: an IOException
+            var shownBoxes = new List<string>();
+            using var answerDialogs = new Timer { Interval = 100 };
+            answerDialogs.Tick += (s, e) =>
+            {
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != context.MainForm && !(f is FusenForm)).ToList())
+                {
+                    if (dialog is InputBox)
+                    {
+                        dialog.Controls.OfType<TextBox>().Single().Text = "report";
+                        dialog.DialogResult = DialogResult.OK;
+                    }
+                    else
+                    {
+                        shownBoxes.Add(dialog.Text);
+                        dialog.Close();
+                    }
+                }
+            };
+            answerDialogs.Start();
+
+            MenuItem(fusen, "テンプレートとして保存...").PerformClick();
+
+            Assert.Equal(new[] { "保存エラー" }, shownBoxes);
         }
 
         [Fact]
