@@ -126,10 +126,10 @@ namespace Tfusen
 
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
-            Size = new System.Drawing.Size(250, 200);
+            Size = new Size(250, 200);
             // The minimum is SNAP_DISTANCE in each direction, which is also the lower limit
             // enforced during a resize.
-            MinimumSize = new System.Drawing.Size(SNAP_DISTANCE, SNAP_DISTANCE);
+            MinimumSize = new Size(SNAP_DISTANCE, SNAP_DISTANCE);
         }
         #endregion
         #region 拙著__
@@ -520,7 +520,7 @@ namespace Tfusen
         {
             try
             {
-                Process.Start(new ProcessStartInfo(@e.LinkText) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(e.LinkText) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -568,7 +568,7 @@ namespace Tfusen
         }
 
         // Ctrl+B / Ctrl+I ________________________________
-        private void MainTextBox_KeyDown(object? sender, KeyEventArgs e)
+        private void MainTextBox_KeyDown(object sender, KeyEventArgs e)
         {
             if (!isEditMode) return; // 編集モードでのみ有効
 
@@ -1077,7 +1077,7 @@ namespace Tfusen
             }
         }
 
-        private void ChangeFontMenuItem_Click(object? sender, EventArgs e)
+        private void ChangeFontMenuItem_Click(object sender, EventArgs e)
         {
             using (var fd = new FontDialog())
             {
@@ -1093,7 +1093,7 @@ namespace Tfusen
         }
 
         // コンテクストメニュー中の指定アイテムをクリックした時の各ハンドラ _______________
-        private void CreateFromTemplateItem_DropDownOpening(object? sender, EventArgs e)
+        private void CreateFromTemplateItem_DropDownOpening(object sender, EventArgs e)
         {
             if (sender is not ToolStripMenuItem templatesMenu)
             {
