@@ -432,9 +432,9 @@ namespace Tfusen
                 return;
             }
 
-            Point deltaPoint = Cursor.Position;
-            int deltaX = deltaPoint.X - dragStartPoint.X;
-            int deltaY = deltaPoint.Y - dragStartPoint.Y;
+            Point cursorPosition = Cursor.Position;
+            int deltaX = cursorPosition.X - dragStartPoint.X;
+            int deltaY = cursorPosition.Y - dragStartPoint.Y;
 
             Rectangle newBounds = dragStartBounds;
 
@@ -784,14 +784,14 @@ namespace Tfusen
                 string appDir = Path.GetDirectoryName(Application.ExecutablePath);
                 string saveDirectory = Path.Combine(appDir, "FusenData");
                 // テンプレートの場合は、サブフォルダを取得
-                string templateDirPath = isTemplate ? Path.Combine(saveDirectory, "_templates") : saveDirectory;
+                string targetDirPath = isTemplate ? Path.Combine(saveDirectory, "_templates") : saveDirectory;
 
                 string targetFilePath;
 
                 if (isTemplate)
                 {
                     // テンプレート保存の場合、テンプレート用の固定ファイル名を使用
-                    targetFilePath = Path.Combine(templateDirPath, $"{templateName}.txt");
+                    targetFilePath = Path.Combine(targetDirPath, $"{templateName}.txt");
                 }
                 else
                 {
@@ -799,19 +799,19 @@ namespace Tfusen
                     if (string.IsNullOrEmpty(this.filePath))
                     {
                         string timestamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                        this.filePath = Path.Combine(templateDirPath, "fusen_" + timestamp + ".txt");
+                        this.filePath = Path.Combine(targetDirPath, "fusen_" + timestamp + ".txt");
                     }
                     targetFilePath = this.filePath;
                 }
 
-                string tempPath = Path.Combine(templateDirPath, Path.GetRandomFileName());
+                string tempPath = Path.Combine(targetDirPath, Path.GetRandomFileName());
 
                 try
                 {
                     // 保存先ディレクトリが存在しない場合は作成
-                    if (!Directory.Exists(templateDirPath))
+                    if (!Directory.Exists(targetDirPath))
                     {
-                        Directory.CreateDirectory(templateDirPath);
+                        Directory.CreateDirectory(targetDirPath);
                     }
 
                     using (StreamWriter sw = new(tempPath, false, System.Text.Encoding.UTF8))
@@ -998,8 +998,8 @@ namespace Tfusen
 
                 if (File.Exists(destPath))
                 {
-                    string newName = DateTime.Now.ToString("_yyyyMMddHHmmssfff");
-                    destPath = Path.Combine(deleteDir, Path.GetFileNameWithoutExtension(fileName) + newName + Path.GetExtension(fileName));
+                    string timestampSuffix = DateTime.Now.ToString("_yyyyMMddHHmmssfff");
+                    destPath = Path.Combine(deleteDir, Path.GetFileNameWithoutExtension(fileName) + timestampSuffix + Path.GetExtension(fileName));
                 }
 
                 File.Move(filePath, destPath);
